@@ -1,11 +1,8 @@
-using WelviRio.SytavelServices;
+using WelviRio.Common;
 using WelviRio.Model;
 using WelviRio.Services;
-using WelviRio.Validation;
-using WelviRio.ViewModel;
 using WelviRio.Views;
 using Newtonsoft.Json;
-using RestSharp;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -15,12 +12,9 @@ using Travelport.Smartpoint.Common;
 using Travelport.Smartpoint.Controls.Pnr;
 using Travelport.Smartpoint.Core.Common;
 using WelviRio.SytavelServiceReference;
-using WelviRio.Services.SYTAVEL;
 using Travelport.Smartpoint.Helpers.UI;
-using Travelport.Smartpoint.Windows;
 using Travelport.TravelData;
 using static System.Net.WebRequestMethods;
-using static WelviRio.Views.UpdateNotifier;
 using System.Windows;
 using Travelport.TravelData.Factory;
 

@@ -2,13 +2,10 @@ using Travelport.Smartpoint.Common;
 using Travelport.Smartpoint.Core.Common;
 using Travelport.Smartpoint.Helpers.Core;
 using Travelport.Smartpoint.Helpers.UI;
-using Travelport.Smartpoint.UserControls;
-using Travelport.Smartpoint.Views;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;
 using System;
 using System.Diagnostics.Eventing.Reader;
-using FullGalleryView = Travelport.Smartpoint.Controls.Fqs.FullGalleryView;
 using System.Drawing;
 using System.Linq;
 using System.Net;
@@ -19,7 +16,7 @@ using System.IO;
 using System.Drawing.Imaging;
 
 
-namespace WelviRio
+namespace WelviRio.Common
 {
     internal static class Helper
     {

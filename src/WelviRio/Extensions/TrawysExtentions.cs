@@ -9,7 +9,6 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using Travelport.Smartpoint.API;
 using Travelport.Smartpoint.Common;
 using Travelport.Smartpoint.Helpers.UI;
 using Travelport.TravelData;
@@ -184,11 +183,11 @@ namespace WelviRio.Extensions
 	/// Asks the content service whether a booking qualifies. Failures inside the try block are
 	/// logged and yield the default TrawysData: not eligible, with an empty token and link.
 	/// </summary>
-	class TrawysExtensions
+	static class TrawysExtensions
     {
 		private const string webUsername = "YOUR_TRAWYS_USERNAME";
 		private const string webPassword = "YOUR_TRAWYS_PASSWORD";
-		public static TrawysData GetTrawysData(BookingFile pnr, List<Passenger> passengerList)
+		public static TrawysData GetTrawysData(this BookingFile pnr, List<Passenger> passengerList)
 		{
 			TrawysData trawysData = new TrawysData();
 

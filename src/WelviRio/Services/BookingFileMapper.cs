@@ -10,7 +10,6 @@ using Travelport.TravelData;
 using Travelport.TravelData.Factory;
 using Travelport.TravelData.Helpers; //for the Keybase LocationCategory
 using XMLHandler;
-using static WelviRio.Model.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

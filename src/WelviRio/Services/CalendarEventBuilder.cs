@@ -6,7 +6,6 @@ using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using static WelviRio.Common.ItineraryConfig;
 
 
 namespace WelviRio.Services

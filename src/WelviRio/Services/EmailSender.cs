@@ -10,7 +10,6 @@ using Travelport.Smartpoint;
 using WelviRio.Common;
 using System.Net.Mime;
 using System.Net;
-using Serilog;
 using WelviRio.Model;
 using WelviRio.Extensions;
 

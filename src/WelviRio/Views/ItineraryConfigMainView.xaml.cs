@@ -23,9 +23,6 @@ using static WelviRio.Extensions.CryptingExtensions;
 using System.Runtime.InteropServices;
 using System.Windows.Navigation;
 using System.Xml.Linq;
-using Travelport.Smartpoint.FlightData;
-using Travelport.Smartpoint.Common.SmartTreeView;
-using Travelport.Smartpoint.FlightDataFacade;
 using Microsoft.Win32;
 
 namespace WelviRio.Views

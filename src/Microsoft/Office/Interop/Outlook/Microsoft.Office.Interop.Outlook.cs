@@ -31,6 +31,16 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>
+    /// Represents a document or link to a document contained in an Outlook item.
+    /// </summary>
+    [ComImport]
+    [Guid("00063007-0000-0000-C000-000000000046")]
+    [TypeIdentifier]
+    public interface Attachment
+    {
+    }
+
+    /// <summary>
     /// The values must match Outlook's COM constants because they are passed to Outlook as they
     /// are.
     /// </summary>
