@@ -145,7 +145,8 @@ namespace WelviRio
                 { "bookingComAid", "" },
                 { "bookingComLang", "" },
                 { "bookingComCurrency", "" },
-                { "dateFormat", "dd.MM.yyyy" },
+                // A file of an older version keeps its legacy "dateFormatEU" choice as the new key.
+                { "dateFormat", config.Root.Element("dateFormatEU") is XElement legacyEU && legacyEU.Value != "true" ? "MM/dd/yyyy" : "dd.MM.yyyy" },
                 { "whatsAppMessage", "Dear customer,\r\n\r\nYour electronic ticket is ready! Our agent will attach the ticket file to this conversation.\r\n\r\nWe handle your personal information securely and in compliance with GDPR standards. Your ticket details are stored safely and accessed only to send them to you.\r\n\r\nIf you have any questions or need assistance, please don't hesitate to reach out.\r\n\r\nSafe travels!" },
                 { "plainTextBodyMessage", "Dear customer,\r\n\r\nYour electronic ticket is ready! Please see the enclosed itinerary PDF attached to this email.\r\n\r\nWe handle your personal information securely and in compliance with GDPR standards. Your ticket details are stored safely and accessed only to send them to you.\r\n\r\nIf you have any questions or need assistance, please don't hesitate to reach out.\r\n\r\nSafe travels!" },
                 { "plainTextEmailYes", "false" },
@@ -206,7 +207,8 @@ namespace WelviRio
 
             };
 
-            // Date format: read new key; if missing, fall back to legacy "dateFormatEU" mapping
+            // Date format: read new key (seeded above from a legacy "dateFormatEU"); the legacy
+            // mapping below only runs if the key cannot be read
             try
             {
                 Instance.DateFormat = config.GetElementValue("dateFormat");

@@ -101,7 +101,7 @@ namespace WelviRio.Services
                     DateTime checkOut = Helper.CombineDateAndTime(hotel.StartDateTime.AddDays(hotel.NumberOfNights), parsedHotelDetails["CheckOutTime"]);
 
                     string location = hotel.PropertyLocation.Name;
-                    string locationData = parsedHotelDetails["Address1"] + "<br/>" + parsedHotelDetails["Address2"];
+                    string locationData = parsedHotelDetails["Address1"] + "<br />" + parsedHotelDetails["Address2"];
 
                     // Runs of whitespace, including line breaks, collapse to single spaces so the
                     // location stays on one line.
