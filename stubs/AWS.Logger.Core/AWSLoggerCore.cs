@@ -31,16 +31,11 @@ namespace AWS.Logger.Core
         /// </summary>
         public AWSLoggerCore(AWSLoggerConfig config, string logType)
         {
-            if (config == null)
-            {
-                throw new ArgumentNullException(nameof(config));
-            }
             _maxQueued = config.MaxQueuedMessages;
             _batchSize = config.BatchSizeInBytes;
             _streamName = logType + "_" + config.LogStreamNameSuffix;
             _filePath = Path.Combine(Path.GetTempPath(), config.LogGroup + ".log");
-            TimeSpan interval = config.BatchPushInterval > TimeSpan.Zero ? config.BatchPushInterval : TimeSpan.FromSeconds(3);
-            _timer = new Timer(OnTimer, null, interval, interval);
+            _timer = new Timer(OnTimer, null, config.BatchPushInterval, config.BatchPushInterval);
         }
 
         /// <summary>
