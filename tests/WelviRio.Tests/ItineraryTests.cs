@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Travelport.TravelData;
 using WelviRio.Extensions;
 using WelviRio.Model;
@@ -37,16 +38,23 @@ namespace WelviRio.Tests
             return HtmlBuilder.BuildHtml(itin, await PluginTemplatesHelper.GetTemplateContentAsync("Template.html", TemplateSourceType.Local));
         }
 
+        private static string[] Hrefs(string html)
+        {
+            return XDocument.Parse(html).Descendants().Select(e => (string)e.Attribute("href")).Where(href => href != null).ToArray();
+        }
+
         [Fact]
         public async Task BookingBecomesItineraryHtml()
         {
             TestHost.LoadConfiguration();
+            BookingFile booking = TestHost.SampleBooking();
+            booking.HotelSegments[0].PropertyName += " & SPA";
             var itin = new ItinModel();
-            BookingFileMapper.Map(Enlarge(TestHost.SampleBooking()), itin);
+            BookingFileMapper.Map(Enlarge(booking), itin);
 
             string html = await Render(itin);
 
-            foreach (string text in new[] { "DOE", "JOHN MR", "ROE", "PRAGUE", "LONDON", "620", "621", "RIVERSIDE HOTEL", "1 RIVER STREET", "HERTZ", "COMPACT", "260 EUR", "0641234567890", "ABC123", "XYZ789" })
+            foreach (string text in new[] { "DOE", "JOHN MR", "ROE", "PRAGUE", "LONDON", "620", "621", "RIVERSIDE HOTEL &amp; SPA", "1 RIVER STREET", "HERTZ", "COMPACT", "260 EUR", "0641234567890", "ABC123", "XYZ789" })
             {
                 Assert.Contains(text, html);
             }
@@ -72,6 +80,24 @@ namespace WelviRio.Tests
             html = await Render(oneByOne);
             Assert.Equal(2, Regex.Matches(html, "id=\"sectionItin\"").Count);
             Assert.True(html.IndexOf("ROE", StringComparison.Ordinal) > html.LastIndexOf("id=\"sectionItin\"", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public async Task LinksInRepeatedItemsAreEscapedOnce()
+        {
+            TestHost.LoadConfiguration().BookingComAid = "123456";
+            BookingFile booking = TestHost.SampleBooking();
+            booking.Segments.RemoveAll(segment => segment is HotelSegment);
+
+            var itin = new ItinModel();
+            BookingFileMapper.Map(Enlarge(booking), itin);
+            string[] hrefs = Hrefs(await Render(itin));
+            Assert.Contains(hrefs, href => href.Contains("?aid=123456&lang="));
+            Assert.DoesNotContain(hrefs, href => href.Contains("&amp;"));
+
+            var oneByOne = new ItinModel();
+            BookingFileMapper.MapOneByOne(Enlarge(booking), oneByOne);
+            Assert.Contains(Hrefs(await Render(oneByOne)), href => href.EndsWith("itinerary?loc=ABC123&lName=DOE"));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Xml.Linq;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace WelviRio.Services
 {
@@ -100,7 +101,7 @@ namespace WelviRio.Services
                 {
                     itemHtml = itemHtml.Replace(placeHolder.Id, placeHolder.Value);
                 }
-                itemHtml = itemHtml.Replace("&", "&amp;");
+                itemHtml = Regex.Replace(itemHtml, @"&(?!#?\w+;)", "&amp;");
 
                 var itemElement = XElement.Parse(itemHtml);
 
