@@ -23,8 +23,7 @@ namespace WelviRio
             if (!File.Exists(configFilePath))
                 throw new FileNotFoundException($"Could not find config file: {configFilePath}");
 
-            // The opened stream is not disposed here.
-            var config = XDocument.Load(File.OpenRead(configFilePath));
+            var config = XDocument.Load(configFilePath);
 
             Instance = new AppConfiguration
             {

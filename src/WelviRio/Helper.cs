@@ -84,7 +84,7 @@ namespace WelviRio.Common
                 {
                     // For SVG the attributes are read in place; int.Parse throws on values such as
                     // "100px" or "50%", and the catch then returns whatever was set so far.
-                    XmlTextReader reader = new XmlTextReader(imgStringUrl);
+                    using XmlTextReader reader = new XmlTextReader(imgStringUrl);
                     reader.DtdProcessing = DtdProcessing.Ignore;
                     while (reader.Read())
                     {
@@ -97,9 +97,10 @@ namespace WelviRio.Common
                 }
                 else
                 {
-                    byte[] data = new WebClient().DownloadData(imgStringUrl);
-                    var stream = new MemoryStream(data);
-                    Image image = Image.FromStream(stream);
+                    using var client = new WebClient();
+                    byte[] data = client.DownloadData(imgStringUrl);
+                    using var stream = new MemoryStream(data);
+                    using Image image = Image.FromStream(stream);
                     width = image.Width;
                     height = image.Height;
                 }

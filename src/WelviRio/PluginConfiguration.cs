@@ -285,9 +285,7 @@ namespace WelviRio
         }
 
         /// <summary>
-        /// Matches by substring, so every property whose name contains name is set. For example,
-        /// "DisplaySSR" also sets DisplaySSRTKNE, and "Smtp" would set all Smtp* properties with
-        /// the same value.
+        /// Sets the property with exactly this name.
         /// </summary>
         public void SetItemValue(string name, string value)
         {
@@ -295,12 +293,11 @@ namespace WelviRio
 
             foreach (var property in properties)
             {
-                if (property.Name.Contains(name))
+                if (property.Name == name)
                 {
                     if(property.PropertyType == typeof(bool))
                     {
-                        // bool.Parse and int.Parse throw on text that does not parse, leaving
-                        // earlier matches already changed.
+                        // bool.Parse and int.Parse throw on text that does not parse.
                         property.SetValue(Instance, bool.Parse(value));
                     }
                     else if (property.PropertyType == typeof(int))

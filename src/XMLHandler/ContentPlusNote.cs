@@ -27,8 +27,8 @@ namespace XMLHandler
 
             // public list of Travelport notes
             XmlDocument doc = new XmlDocument();
-            // The document is always fetched from this fixed address, whatever fileName is passed.
-            doc.Load("http://ftp.content-distributor.example/download/mt/ContentPlusDataSource.xml");
+            // The file of this name is fetched over https from the distributor's download folder.
+            doc.Load("https://ftp.content-distributor.example/download/mt/" + fileName);
             var root = doc.DocumentElement;
             // The path is absolute from the document root, so notes must sit directly under
             // <contentplus>.

@@ -49,12 +49,14 @@ namespace WelviRio.Tests
             TestHost.LoadConfiguration();
             BookingFile booking = TestHost.SampleBooking();
             booking.HotelSegments[0].PropertyName += " & SPA";
+            booking.OwningAgencyName += " & TOURS";
+            TestHost.Factory.RegisterScreen("CAD" + booking.CarRentalSegments[0].StartDateTime.ToDDMMMFormat() + "ZELHRT01/32", "HERTZ LHR", "TERMINAL 5", "BATH ROAD", "HOUNSLOW", "TW6 2GA");
             var itin = new ItinModel();
             BookingFileMapper.Map(Enlarge(booking), itin);
 
             string html = await Render(itin);
 
-            foreach (string text in new[] { "DOE", "JOHN MR", "ROE", "PRAGUE", "LONDON", "620", "621", "RIVERSIDE HOTEL &amp; SPA", "1 RIVER STREET", "HERTZ", "COMPACT", "260 EUR", "0641234567890", "ABC123", "XYZ789" })
+            foreach (string text in new[] { "DOE", "JOHN MR", "ROE", "PRAGUE", "LONDON", "620", "621", "RIVERSIDE HOTEL &amp; SPA", "EXAMPLE TRAVEL &amp; TOURS", "1 RIVER STREET", "BATH ROAD", "HERTZ", "COMPACT", "260 EUR", "0641234567890", "ABC123", "XYZ789" })
             {
                 Assert.Contains(text, html);
             }
@@ -127,6 +129,7 @@ namespace WelviRio.Tests
         {
             string[] screen =
             {
+                "TOUR: 123 4567 890123",
                 "TKT: 064 1234 567890     NAME: DOE/JOHNMR",
                 "ISSUED: 10JAN25          PSEUDO: ABC1",
                 "FOP:CASH       PLATING CARRIER:OK",
@@ -145,7 +148,7 @@ namespace WelviRio.Tests
             TktSegment coupon = Assert.Single(ticket.TktSegments);
             Assert.Equal(new[] { "OK", "0620", "12JAN", "PRG", "LHR", "1PC DOE/JOHNMR" }, new[] { coupon.CarrierCode, coupon.FltNbr, coupon.FltDateStr, coupon.Org, coupon.Des, coupon.BagAllowance });
 
-            screen[3] = "   EXCH OK  620  Y  12JAN PRGLHR  0700 OK ";
+            screen[4] = "   EXCH OK  620  Y  12JAN PRGLHR  0700 OK ";
             Assert.Empty(EnlargedBookingFileBuilder.ParseTicketScreenForOnePap(screen).ActiveTickets);
         }
 

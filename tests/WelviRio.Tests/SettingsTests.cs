@@ -25,6 +25,9 @@ namespace WelviRio.Tests
             Assert.Equal(PluginFolderHelper.GetPluginFolder(), config.ItinTemplateDirectory);
             Assert.False(config.DisplayCO2);
             Assert.True(config.DisplayHeader);
+            config.SetItemValue("DisplaySSR", "false");
+            Assert.False(config.DisplaySSR);
+            Assert.True(config.DisplaySSRTKNE);
 
             config.SmtpHost = "smtp.example.test";
             config.SmtpPort = 587;

@@ -73,7 +73,7 @@ namespace WelviRio.Extensions
         /// <returns></returns>
         public static XElement GetElementById( this XElement element, string id )
         {
-            return element.XPathSelectElement( string.Format( "//*[@id='{0}']", id ) );
+            return element.XPathSelectElement( string.Format( ".//*[@id='{0}']", id ) );
         }
 
         public static XDocument EnsureElementsExist(this XDocument doc, Dictionary<string, string> elementNameAndValue)

@@ -46,9 +46,9 @@ namespace WelviRio.Services {
                         }
                     }).ToArray();
 
-                // An empty stream gives an empty string. For example, payloads "a" and "b" become
-                // "a" + Environment.NewLine + "b".
-                var results = string.Join(Environment.NewLine, recordResults);
+                // An empty stream gives an empty string. The payloads are joined as they come, since
+                // a record may be split across two of them; each record ends with its own newline.
+                var results = string.Concat(recordResults);
 
                 // The whole result is logged, so a large selection produces a large log entry.
                 PluginLogger.Instance.Information("Read from AWS: {Results}", results);
@@ -102,9 +102,9 @@ namespace WelviRio.Services {
                 }
                 catch (Exception ex)
                 {
-                    // Any failure is logged and returned as null instead of being thrown.
+                    // Any failure is logged and then rethrown to the caller.
                     PluginLogger.Instance.Error(ex, "Failed to get S3 Select response");
-                    return null;
+                    throw;
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace WelviRio.Services {
         public static async Task<bool> UploadFileAsync(string bucketName, string objectName, string filePath)
         {
             var credentials = new BasicAWSCredentials("<AWS_ACCESS_KEY_ID>", "<AWS_SECRET_ACCESS_KEY>");
-            IAmazonS3 client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
+            using IAmazonS3 client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
 
             var request = new PutObjectRequest
             {

@@ -21,7 +21,7 @@ namespace WelviRio.Services
         }
         /// <summary>
         /// Expects the bucket, the object key and the SQL expression, in that order. Record
-        /// payloads are joined with newlines, and no records yields an empty string.
+        /// payloads are joined as they come, and no records yields an empty string.
         /// </summary>
         public async Task<string> GetS3SelectResponseAsync(params string[] s3RqstParams)
         {
@@ -35,7 +35,7 @@ namespace WelviRio.Services
                                     select ReadPayload(records);
                 // ToArray runs the query while the using block keeps the stream open. Enumerating
                 // it after return would read a disposed stream.
-                string results = string.Join(System.Environment.NewLine, recordResults.ToArray());
+                string results = string.Concat(recordResults.ToArray());
                 return results;
             }
         }
@@ -58,7 +58,7 @@ namespace WelviRio.Services
             var accessKey = "YOUR_AWS_ACCESS_KEY_ID";
             var secretKey = "YOUR_AWS_SECRET_ACCESS_KEY";
             var credentials = new BasicAWSCredentials(accessKey, secretKey);
-            AmazonS3Client Client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
+            using AmazonS3Client Client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
             // The object must hold one JSON document per line, and matches come back as JSON.
             SelectObjectContentRequest request = new SelectObjectContentRequest()
             {

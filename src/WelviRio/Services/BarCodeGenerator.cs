@@ -22,6 +22,7 @@ namespace WelviRio.Services {
         {
             try
             {
+                _barcodeBitmap?.Dispose();
                 _barcodeBitmap = Encode(jsonString);
                 if (_barcodeBitmap == null)
                 {

@@ -448,7 +448,7 @@ namespace WelviRio.Services
                     new PlaceHolder("PHCarPickUpCoordinates", "{0} / {1}", "Lat: " + carSegment.Location.Latitude.ToString(), "Long: " + carSegment.Location.Longitude.ToString())
                 );
             }
-            ((ICommunicationObject)proxyk).Close();
+            channelFactory.Close();
             Repeater repeaterFares = itin.AddRepeater("repeaterFare");
 
             foreach (AirFiledFareQuote fareQuote in pnr.BookingFile.FiledFares)
@@ -551,7 +551,7 @@ namespace WelviRio.Services
             try
             {
                 string file = PluginTemplatesHelper.GetTemplateFile();
-                XDocument doc = XDocument.Load(File.OpenRead(file));
+                XDocument doc = XDocument.Load(file);
                 XElement tileRenderer = doc.GetElementById("sectionAgencyName");
                 agencyName = tileRenderer.Value;
             }
@@ -955,6 +955,8 @@ namespace WelviRio.Services
                         }
                         string ETSNbr = ssr.Text.Substring(0, 13);
                         string ETSCoupon = ssr.Text.Substring(14, 1);
+                        matchingTktIssuedOnDate = DateTime.Parse("01/01/0001");
+                        matchingTktIssueDate = "";
                         foreach (var passenger in pnr.PassengerTicketInfo)
                         {
                             foreach (var tkt in passenger.ActiveTickets)
@@ -1029,6 +1031,7 @@ namespace WelviRio.Services
                         string ETSNbr = ssr.Text.Substring(0, 13);
                         string ETSCoupon = ssr.Text.Substring(14, 1);
                         matchingTktIssueDate = "";
+                        matchingTktIssuedOnDate = DateTime.Parse("01/01/0001");
                         foreach (var passenger in pnr.PassengerTicketInfo)
                         {
                             foreach (var tkt in passenger.ActiveTickets)
@@ -1199,7 +1202,7 @@ namespace WelviRio.Services
             catch (Exception err)
             {
                 PluginLogger.Instance.Error(err, "BookingFileMapper AllSSRForSegment method error");
-                ((ICommunicationObject)proxy).Close();
+                channelFactory.Abort();
                 return string.Empty;
             }
         }
@@ -1309,7 +1312,7 @@ namespace WelviRio.Services
             catch (Exception err)
             {
                 PluginLogger.Instance.Error(err, "BookingFileMapper AllSSRForSegmentDiv method error");
-                ((ICommunicationObject)proxy).Close();
+                channelFactory.Abort();
                 return string.Empty;
             }
         }
@@ -1346,8 +1349,8 @@ namespace WelviRio.Services
             string[] response = GetCarRules(car, locationType).Select(line => WebUtility.HtmlEncode(line?.Replace("&", "AND"))).ToArray();
 
             int myvar = response.Count();
-            string address = myvar < 5
-                ? string.Join("<br />", response, 1, response.Count() - 1)
+            string address = myvar < 6
+                ? string.Join("<br />", response.Skip(1))
                 : string.Join("<br />", response, 1, 5);
             address = address == WebUtility.HtmlEncode(">") ? "" : address;
             return address;

@@ -78,6 +78,7 @@ namespace WelviRio.Services
                 if (message.To.Intersect(message.Bcc).Any())
                 {
                     UIHelper.Instance.ShowMessageBox("The Copy Address stored in Itinerary configuration cannot be used as adrresee here. Please remove it.", MessageBoxImage.Error);
+                    message.Dispose();
                     return;
                 }
             }

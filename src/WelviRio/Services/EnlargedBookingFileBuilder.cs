@@ -180,9 +180,8 @@ namespace WelviRio.Services
         /// </summary>
         private static bool AreTicketsIssued(List<Passenger> passengerInfo)
         {
-            // A passenger counts as ticketed when ActiveTickets is not null, even if the list is
-            // empty.
-            return passengerInfo.Any(p => p.ActiveTickets != null);
+            // A passenger counts as ticketed when ActiveTickets holds a ticket.
+            return passengerInfo.Any(p => p.ActiveTickets != null && p.ActiveTickets.Any());
         }
 
         /// <summary>
@@ -254,7 +253,7 @@ namespace WelviRio.Services
                     {
                         break;
                     }
-                    else if (line.Substring(0, 5) == ">*TE0")
+                    else if (line.StartsWith(">*TE0"))
                     {
                         // The ticket number is taken from fixed columns 27 to 39 of the list line,
                         // which is 13 characters.
@@ -274,10 +273,11 @@ namespace WelviRio.Services
                         else if (ticketLines.Any(ticketLine => ticketLine.Contains("UNABLE TO PROCESS ELECTRONIC TICKET DISPLAY")))
                         {
                             // If no ticket has been parsed yet, the whole passenger list comes
-                            // from the filed fares.
+                            // from the filed fares, and the list is read no further.
                             if (passengers.Count == 0)
                             {
                                 passengers = GetTktInfoFromFiledFare(pnr);
+                                break;
                             }
                             else
                             {
@@ -287,10 +287,11 @@ namespace WelviRio.Services
                                 int? newTktNbrSegCnt = pnr?.AirSegments?.OfType<AirSegment>()?.Count();
                                 // The parsed passengers are swapped for filed-fare data only when
                                 // the first ticket's segment count differs from the PNR's air
-                                // segment count.
+                                // segment count; the list is then read no further.
                                 if (oldTktNbrSegCnt != newTktNbrSegCnt)
                                 {
                                     passengers = GetTktInfoFromFiledFare(pnr);
+                                    break;
                                 }
                             }
                         }
@@ -321,7 +322,7 @@ namespace WelviRio.Services
             string lastDateOfMovement = "";
             
             // Regular expressions for parsing ticket information
-            string regexSimpleTicket = @"[TKT:\s[0-9]{3}\s[0-9]{4}\s[0-9]{6}.*";
+            string regexSimpleTicket = @"TKT:\s[0-9]{3}\s[0-9]{4}\s[0-9]{6}.*";
             // The conjunction pattern is checked second, so when both patterns match, the longer
             // number with its 4 extra characters wins.
             string regexConjunctionTicket = @"TKT:\s[0-9]{3}\s[0-9]{4}\s[0-9]{6}-[0-9]{3}.*";
@@ -380,9 +381,8 @@ namespace WelviRio.Services
                     string segDate = match.Groups["date"].Value;
                     string segOrg = match.Groups["orgdes"].Value.Substring(0, 3);
                     string segDes = match.Groups["orgdes"].Value.Substring(3, 3);
-                    // This reads the line after the segment. If the segment is on the last line, i
-                    // + 1 goes past the end of the array and throws.
-                    if (responseLines[i + 1].Count() >= 63)
+                    // This reads the line after the segment, if there is one.
+                    if (i + 1 < responseLines.Length && responseLines[i + 1].Count() >= 63)
                     {
                         // lastDateOfMovement is carried over to later segments whose next line is
                         // too short to have its own value.
@@ -655,7 +655,7 @@ namespace WelviRio.Services
             {
                 keyValuePairs.Add("travelClass", travelClass);
                 keyValuePairs.Add("travelClassCO2", co2TravelClass);
-                ((ICommunicationObject)cs).Close();
+                channelFactory.Abort();
             }
 
             return keyValuePairs;
@@ -701,9 +701,9 @@ namespace WelviRio.Services
             }
 
             // When the first line is a segment-number error, there is no meal text. Otherwise the
-            // meal is read from columns 27 to 56.
+            // meal is read from columns 27 to 56 of the line padded to that width.
             string mealLine = getLines[0].Contains("CK SGMT NBR") ? null : getLines[0];
-            keyValuePairs["meal"] = mealLine != null ? mealLine.Substring(27, 30).Trim().ToLower() : "";
+            keyValuePairs["meal"] = mealLine != null ? mealLine.PadRight(57).Substring(27, 30).Trim().ToLower() : "";
 
             return keyValuePairs;
         }

@@ -23,7 +23,7 @@ namespace WelviRio.Services
 
             try
             {
-                var xml = XDocument.Load(File.OpenRead(templateFile));
+                var xml = XDocument.Load(templateFile);
                 ShowHideSections(itin, xml);
 
                 foreach (var repeater in itin.Repeaters)
@@ -39,6 +39,7 @@ namespace WelviRio.Services
                     {
                         body = body.Replace(placeHolder.Id, placeHolder.Value);
                     }
+                    body = Regex.Replace(body, @"&(?!#?\w+;)", "&amp;");
                     bodyElement.Parent.Add(XElement.Parse(body));
                     bodyElement.Remove();
                 }
@@ -75,6 +76,7 @@ namespace WelviRio.Services
                     {
                         body = body.Replace(placeHolder.Id, placeHolder.Value);
                     }
+                    body = Regex.Replace(body, @"&(?!#?\w+;)", "&amp;");
                     bodyElement.Parent.Add(XElement.Parse(body));
                     bodyElement.Remove();
                 }

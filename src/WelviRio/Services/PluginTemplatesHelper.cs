@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
+using Amazon.S3;
 using WelviRio.Model;
 
 namespace WelviRio.Services
@@ -44,7 +46,7 @@ namespace WelviRio.Services
             var items = new List<TemplateListItem>();
 
             // 1. Premium online templates (always first/highest priority)
-            var premiumTemplates = await GetPremiumOnlineTemplatesAsync();
+            var premiumTemplates = _premiumOnlineTemplates = await GetPremiumOnlineTemplatesAsync();
             foreach (var file in premiumTemplates)
             {
                 items.Add(new TemplateListItem
@@ -70,7 +72,7 @@ namespace WelviRio.Services
             }
 
             // 3. Free online templates (third and last)
-            var freeTemplates = await GetFreeOnlineTemplatesAsync();
+            var freeTemplates = _freeOnlineTemplates = await GetFreeOnlineTemplatesAsync();
 
             foreach (var file in freeTemplates)
             {
@@ -220,9 +222,9 @@ namespace WelviRio.Services
             {
                 return await AWSS3Communicator.GetTemplateFromFolderAsync(bucket, folder, fileName).ConfigureAwait(false);
             }
-            catch
+            catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
-                return null; // not fatal
+                return null; // a missing template is not fatal
             }
         }
         #endregion

@@ -28,7 +28,7 @@ namespace WelviRio.Services
                 response.EnsureSuccessStatusCode();
                 UIHelper.Instance.ShowMessageBox("Access to " + url + ": OK", MessageBoxImage.Asterisk);
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 if (e.Message.Contains("403 (Forbidden)")) //Forbidden is OK
                 {

@@ -219,8 +219,8 @@ namespace WelviRio.Views
                 //Url / port / ssl / user / pass
                 c.SmtpHost = txtSmtpUrl.Text;
                 // Convert.ToInt32 throws on text that is not a number. That lands in the catch
-                // below, and the window still closes. An empty port is stored as 443.
-                c.SmtpPort = ((txtSmtpPort.Text != "") ? Convert.ToInt32(txtSmtpPort.Text) : 443);
+                // below, and the window still closes. An empty port is stored as 25, the default.
+                c.SmtpPort = ((txtSmtpPort.Text != "") ? Convert.ToInt32(txtSmtpPort.Text) : 25);
                 c.SmtpRequireSsl = chkBoxSmtpSslYes.IsChecked.GetValueOrDefault();
                 c.SmtpUser = txtSmtpUser.Text;
                 c.SmtpPassword = passBoxSmtpPass.Password.ToSecureString().EncryptString();
@@ -237,11 +237,11 @@ namespace WelviRio.Views
                 // Booking com affiliate section
                 c.BookingComAid = txtBookingComAID.Text;
                 c.BookingComUrl = txtBookingComUrl.Text;
-                // These three need a selected item. The stored values are the codes from
-                // SelectedValuePath, not the display names.
-                c.BookingComLang = cmbBookingComLang.SelectedValue.ToString();
-                c.BookingComCurrency = cmbBookingComCurrency.SelectedValue.ToString();
-                c.DateFormat = cmbDateFormat.SelectedValue.ToString();
+                // With no item selected, these three keep the stored value. The stored values are
+                // the codes from SelectedValuePath, not the display names.
+                c.BookingComLang = cmbBookingComLang.SelectedValue?.ToString() ?? c.BookingComLang;
+                c.BookingComCurrency = cmbBookingComCurrency.SelectedValue?.ToString() ?? c.BookingComCurrency;
+                c.DateFormat = cmbDateFormat.SelectedValue?.ToString() ?? c.DateFormat;
 
                 //wahtsapp msg to save
                 c.WhatsAppMessage = txtWhatsAppMessage.Text;
