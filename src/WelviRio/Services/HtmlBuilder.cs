@@ -10,6 +10,9 @@ namespace WelviRio.Services
 {
     public static class HtmlBuilder
     {
+        // An & that does not already start an entity, escaped before the markup is parsed again.
+        private static readonly Regex BareAmpersand = new Regex(@"&(?!#?\w+;)");
+
         public static string BuildHtml(ItinModel itin)
         {
             // Find template: try configured dir, then plugin folder
@@ -39,7 +42,7 @@ namespace WelviRio.Services
                     {
                         body = body.Replace(placeHolder.Id, placeHolder.Value);
                     }
-                    body = Regex.Replace(body, @"&(?!#?\w+;)", "&amp;");
+                    body = BareAmpersand.Replace(body, "&amp;");
                     bodyElement.Parent.Add(XElement.Parse(body));
                     bodyElement.Remove();
                 }
@@ -76,7 +79,7 @@ namespace WelviRio.Services
                     {
                         body = body.Replace(placeHolder.Id, placeHolder.Value);
                     }
-                    body = Regex.Replace(body, @"&(?!#?\w+;)", "&amp;");
+                    body = BareAmpersand.Replace(body, "&amp;");
                     bodyElement.Parent.Add(XElement.Parse(body));
                     bodyElement.Remove();
                 }
@@ -103,7 +106,7 @@ namespace WelviRio.Services
                 {
                     itemHtml = itemHtml.Replace(placeHolder.Id, placeHolder.Value);
                 }
-                itemHtml = Regex.Replace(itemHtml, @"&(?!#?\w+;)", "&amp;");
+                itemHtml = BareAmpersand.Replace(itemHtml, "&amp;");
 
                 var itemElement = XElement.Parse(itemHtml);
 
