@@ -73,7 +73,7 @@ namespace WelviRio.Common
             // An empty string, not null, means the file has no token line.
             return ("");
         }
-        public static Tuple<int, int> GetImgDimmensionFromUrl(string imgStringUrl)
+        public static Tuple<int, int> GetImgDimensionFromUrl(string imgStringUrl)
         {
             // Both sizes default to 1, so a failure yields 1x1 instead of zero.
             int width = 1;

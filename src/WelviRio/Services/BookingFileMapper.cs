@@ -41,7 +41,7 @@ namespace WelviRio.Services
         public static void Map(EnlargedBookingFile pnr, RepeaterItem itin, Person selectedPassenger = null)
         {
             // Getting agency name from template file
-            string agencyName = GetAgenctyName();
+            string agencyName = GetAgencyName();
 
             Repeater repeaterPaps = itin.AddRepeater("repeaterPap");
 
@@ -418,9 +418,9 @@ namespace WelviRio.Services
             BasicHttpBinding basicHttpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             EndpointAddress endpointAddress = new EndpointAddress("https://itinerary-service.example/SYTAVEL_Service_II/SytavelService.svc");
             ChannelFactory<ISytavelService> channelFactory = new ChannelFactory<ISytavelService>(basicHttpBinding, endpointAddress);
-            string tokenk = "YOUR_SERVICE_TOKEN";
-            ISytavelService proxyk = null;
-            proxyk = channelFactory.CreateChannel();
+            string token = "YOUR_SERVICE_TOKEN";
+            ISytavelService proxy = null;
+            proxy = channelFactory.CreateChannel();
             foreach (CarRentalSegment carSegment in pnr.BookingFile.CarRentalSegments)
             {
                 Dictionary<string, string> carOptionalData = GetCarOptionalData(carSegment);
@@ -440,7 +440,7 @@ namespace WelviRio.Services
                     new PlaceHolder("PHCarReference", carSegment.ConfirmationNumber),
                     new PlaceHolder("PHRateCodeCar", carSegment.RateCode),
                     new PlaceHolder("PHCarType", carSegment.CarType.Description),
-                    new PlaceHolder("PHSpecialEquipment", carOptionalData.TryGetValue("SQ", out string seqKey) ? proxyk.GetCarSpecialEquipmentDescription(seqKey, tokenk) : ""),
+                    new PlaceHolder("PHSpecialEquipment", carOptionalData.TryGetValue("SQ", out string seqKey) ? proxy.GetCarSpecialEquipmentDescription(seqKey, token) : ""),
                     new PlaceHolder("PHDriverName", "{0} {1}", carOptionalData.TryGetValue("NL", out string nlValue) ? nlValue : "", carOptionalData.TryGetValue("NF", out string nfValue) ? nfValue : ""),
                     new PlaceHolder("PHVoucherNumber", "{0} {1}", carOptionalData.TryGetValue("VN", out string vnValue) ? vnValue + " - " : "", carOptionalData.TryGetValue("EV", out string evValue) ? evValue : ""),
                     new PlaceHolder("PHCarPickupAddress", GetCarLocation(carSegment, "pickup")),
@@ -502,7 +502,7 @@ namespace WelviRio.Services
 
             string formattedFirstTktIssueDate = "";
 
-            if (!firstDateOfIssueDate.Equals(new DateTime(0001, 1, 1)))
+            if (!firstDateOfIssueDate.Equals(DateTime.MinValue))
             {
                 DateTime issueDate = pnr.PassengerTicketInfo.SelectMany(passenger => passenger.ActiveTickets)
                 .Where(ticket => ticket.TktIssuedOn is DateTime ? true : true)
@@ -545,15 +545,15 @@ namespace WelviRio.Services
         }
 
         //GETTING AGENCY NAME FROM TEMPLATE FILE
-        private static string GetAgenctyName()
+        private static string GetAgencyName()
         {
             string agencyName;
             try
             {
                 string file = PluginTemplatesHelper.GetTemplateFile();
                 XDocument doc = XDocument.Load(file);
-                XElement tileRenderer = doc.GetElementById("sectionAgencyName");
-                agencyName = tileRenderer.Value;
+                XElement agencyNameElement = doc.GetElementById("sectionAgencyName");
+                agencyName = agencyNameElement.Value;
             }
             catch
             {
@@ -569,7 +569,7 @@ namespace WelviRio.Services
                 vendorRecLoc = bf.VendorLocators.First().RecordLocator;
             else
             {
-                List<string> airline = new List<string>();
+                List<string> vendorLocators = new List<string>();
                 Dictionary<string, string> map = new Dictionary<string, string>();
 
                 foreach (BookingFileVendorLocator bookingFileVendorLocator in bf.VendorLocators)
@@ -591,16 +591,16 @@ namespace WelviRio.Services
                 {
                     if (itinAirlinesLate.Contains(key))
                     {
-                        airline.Add(map[key] + "(" + key + ")");
+                        vendorLocators.Add(map[key] + "(" + key + ")");
                     }
                 }
 
                 if (missingAirlines.Contains("1A") && otherAirlines.Any())
                 {
-                    airline.Add(map["1A"]);
+                    vendorLocators.Add(map["1A"]);
                 }
 
-                vendorRecLoc = string.Join(" / ", airline.Distinct());
+                vendorRecLoc = string.Join(" / ", vendorLocators.Distinct());
             }
             return vendorRecLoc;
         }
@@ -753,9 +753,9 @@ namespace WelviRio.Services
         {
             double totalMinutes = 0;
 
-            foreach (AirSegmentLeg legs in segment.Legs)
+            foreach (AirSegmentLeg leg in segment.Legs)
             {
-                totalMinutes += legs.FlightDuration.TotalMinutes;
+                totalMinutes += leg.FlightDuration.TotalMinutes;
             }
 
             var t = TimeSpan.FromMinutes(totalMinutes);
@@ -1070,8 +1070,7 @@ namespace WelviRio.Services
                     }
                 }
                 ssrtkneTable.AppendLine("</div>");
-                string SSRTKNE = ssrtkneTable.ToString();
-                return SSRTKNE;
+                return ssrtkneTable.ToString();
             }
             catch
             {
@@ -1104,7 +1103,7 @@ namespace WelviRio.Services
                         !ssr.Code.Substring(1, 3).Equals("BAG") &&
                         (ssr.Passengers[0].Equals(selectedPassenger) || selectedPassenger == null))
                     {
-                        string quantity_int = Convert.ToString(ssr.SSRQty);
+                        string quantity = Convert.ToString(ssr.SSRQty);
 
                         if (!hasHeader)
                         {
@@ -1152,7 +1151,7 @@ namespace WelviRio.Services
                             if (UserProfile.FeatureAllowed("emds"))
                             {
                                 // GET A/001234 
-                                string last10 = "";
+                                string emdNumber = "";
                                 string searchString = "/A/";
 
                                 // Find the index of the search string
@@ -1171,14 +1170,14 @@ namespace WelviRio.Services
 
                                     if (!String.IsNullOrEmpty(ssr.Text.Substring(index, endIndex - index)))
                                     {
-                                        last10 = ssr.Text.Substring(index, endIndex - index);
+                                        emdNumber = ssr.Text.Substring(index, endIndex - index);
                                     }
                                 }
-                                SSR = SSR + "<tr><td>" + ASVCdescription + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity_int + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td><td>" + last10 + "</td></tr>";
+                                SSR = SSR + "<tr><td>" + ASVCdescription + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td><td>" + emdNumber + "</td></tr>";
                             }
                             else
                             {
-                                SSR = SSR + "<tr><td>" + ASVCdescription + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity_int + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
+                                SSR = SSR + "<tr><td>" + ASVCdescription + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
                             }
                         }
 
@@ -1186,11 +1185,11 @@ namespace WelviRio.Services
                         {
                             if (ssr.Code == "CKIN")
                             {
-                                SSR = SSR + "<tr><td>" + proxy.GetSSRDescription(ssr.Code, token) + ": " + WebUtility.HtmlEncode(ssr.Text) + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity_int + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
+                                SSR = SSR + "<tr><td>" + proxy.GetSSRDescription(ssr.Code, token) + ": " + WebUtility.HtmlEncode(ssr.Text) + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
                             }
                             else
                             {
-                                SSR = SSR + "<tr><td>" + proxy.GetSSRDescription(ssr.Code, token) + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity_int + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
+                                SSR = SSR + "<tr><td>" + proxy.GetSSRDescription(ssr.Code, token) + "</td><td>" + StatusCodeText(ssr.StatusCode) + "</td><td>" + quantity + "</td><td>" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</td></tr>";
                             }
                         }
 
@@ -1233,7 +1232,7 @@ namespace WelviRio.Services
                         !ssr.Code.Substring(1, 3).Equals("BAG") &&
                         (ssr.Passengers[0].Equals(selectedPassenger) || selectedPassenger == null))
                     {
-                        string quantity_int = Convert.ToString(ssr.SSRQty);
+                        string quantity = Convert.ToString(ssr.SSRQty);
 
                         if (!hasHeader)
                         {
@@ -1245,7 +1244,7 @@ namespace WelviRio.Services
                             ssrall.AppendLine("  </div>");
                             hasHeader = true;
                         }
-                        string ASVCdescription = "";
+                        string ssrDescription = "";
                         if (ssr.Code == "ASVC")
                         {
                             //CETORSVCB/A/0176.57 EUR/WOW WALLET F053029503
@@ -1275,12 +1274,12 @@ namespace WelviRio.Services
 
                             // Append the extracted substring after the second '/' to the existing text
                             ssrCode += ssr.Text.Substring(sv2 + 1, sv3 - sv2 - 1);
-                            ASVCdescription = WebUtility.HtmlEncode(Common.Helper.UppercaseWords(ssr.Text.Substring(sv3 + 1, sv4 - sv3 - 1)));
+                            ssrDescription = WebUtility.HtmlEncode(Common.Helper.UppercaseWords(ssr.Text.Substring(sv3 + 1, sv4 - sv3 - 1)));
                             
                             ssrall.AppendLine("  <div class=\"ssrall-row\">");
-                            ssrall.AppendLine("    <div class=\"ssrall-service\">" + ASVCdescription + "</div>");
+                            ssrall.AppendLine("    <div class=\"ssrall-service\">" + ssrDescription + "</div>");
                             ssrall.AppendLine("    <div class=\"ssrall-status\">" + StatusCodeText(ssr.StatusCode) + "</div>");
-                            ssrall.AppendLine("    <div class=\"ssrall-qty\">" + quantity_int + "</div>");
+                            ssrall.AppendLine("    <div class=\"ssrall-qty\">" + quantity + "</div>");
                             ssrall.AppendLine("    <div class=\"ssrall-passenger\">" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</div>");
                             ssrall.AppendLine("  </div>");
 
@@ -1290,16 +1289,16 @@ namespace WelviRio.Services
                         {
                             if (ssr.Code == "CKIN")
                             {
-                                ASVCdescription = proxy.GetSSRDescription(ssr.Code, token) + ": " + WebUtility.HtmlEncode(ssr.Text) ;
+                                ssrDescription = proxy.GetSSRDescription(ssr.Code, token) + ": " + WebUtility.HtmlEncode(ssr.Text) ;
                             }
                             else
                             {
-                                ASVCdescription = proxy.GetSSRDescription(ssr.Code, token);
+                                ssrDescription = proxy.GetSSRDescription(ssr.Code, token);
                             }
                             ssrall.AppendLine("  <div class=\"ssrall-row\">");
-                            ssrall.AppendLine("    <div class=\"ssrall-service\">" + ASVCdescription + "</div>");
+                            ssrall.AppendLine("    <div class=\"ssrall-service\">" + ssrDescription + "</div>");
                             ssrall.AppendLine("    <div class=\"ssrall-status\">" + StatusCodeText(ssr.StatusCode) + "</div>");
-                            ssrall.AppendLine("    <div class=\"ssrall-qty\">" + quantity_int + "</div>");
+                            ssrall.AppendLine("    <div class=\"ssrall-qty\">" + quantity + "</div>");
                             ssrall.AppendLine("    <div class=\"ssrall-passenger\">" + WebUtility.HtmlEncode(ssr.Passengers[0]?.ToString()) + "</div>");
                             ssrall.AppendLine("  </div>");
                         }
@@ -1348,8 +1347,8 @@ namespace WelviRio.Services
         {
             string[] response = GetCarRules(car, locationType).Select(line => WebUtility.HtmlEncode(line?.Replace("&", "AND"))).ToArray();
 
-            int myvar = response.Count();
-            string address = myvar < 6
+            int lineCount = response.Count();
+            string address = lineCount < 6
                 ? string.Join("<br />", response.Skip(1))
                 : string.Join("<br />", response, 1, 5);
             address = address == WebUtility.HtmlEncode(">") ? "" : address;
@@ -1374,15 +1373,13 @@ namespace WelviRio.Services
                         }
                         catch
                         {
-                            string[] resultArr3 = { "", "address not available"};
-                            return resultArr3;
+                            return new[] { "", "address not available" };
                         }
             }
 
             ReadOnlyCollection<string> CRResponse = Helper.GetDesktopFactory().SendTerminalCommand(command, "MR", String.Empty, ")>", String.Empty, true);
 
-            String[] resultArr = CRResponse.ToArray();
-            return resultArr;
+            return CRResponse.ToArray();
         }
 
 
@@ -1410,17 +1407,17 @@ namespace WelviRio.Services
 
             string propertyCode = int.TryParse(propertyID, out int propertyNumber) ? propertyNumber.ToString().PadLeft(5, '0') : "//" + propertyID;
             string hodCmd = "HOD" + checkInDate.ToDDMMMFormat() + propertyCode;
-            ReadOnlyCollection<String> sourceString = Helper.GetDesktopFactory().SendTerminalCommand(hodCmd, "MR", String.Empty, ")>", String.Empty, true);
+            ReadOnlyCollection<String> responseLines = Helper.GetDesktopFactory().SendTerminalCommand(hodCmd, "MR", String.Empty, ")>", String.Empty, true);
 
-            if (sourceString == null || sourceString.Count < 5)
+            if (responseLines == null || responseLines.Count < 5)
             {
                 PluginLogger.Instance.Error("Hotel details not returned from the host");
                 return hotelDetailsDictionary;
             }
 
-            String mask2 = sourceString[2];
-            String mask3 = sourceString[3];
-            String mask4 = sourceString[4];
+            String mask2 = responseLines[2];
+            String mask3 = responseLines[3];
+            String mask4 = responseLines[4];
 
 
             int addressStart = mask2.IndexOf("ADDRESS:") + "ADDRESS:".Length;
@@ -1463,7 +1460,7 @@ namespace WelviRio.Services
         {
             string result = "";
             List<string> transferPoints = new List<string>();
-            string seperateChar = " / ";
+            string separator = " / ";
 
             if (flight.Legs.Count > 1)
             {
@@ -1472,7 +1469,7 @@ namespace WelviRio.Services
                     transferPoints.Add(flight.Legs[i].Destination.CityName);
                 }
 
-                result = "(" + string.Join(seperateChar, transferPoints.ToArray()) + ")";
+                result = "(" + string.Join(separator, transferPoints.ToArray()) + ")";
             }
 
             return result;
@@ -1507,9 +1504,9 @@ namespace WelviRio.Services
             int segNum = flight.SegmentNumber;
             string command = "*SVC" + segNum;
 
-            ReadOnlyCollection<String> sourceString = Helper.GetDesktopFactory().SendTerminalCommand(command, "MR", String.Empty, ")>", String.Empty, true);
+            ReadOnlyCollection<String> responseLines = Helper.GetDesktopFactory().SendTerminalCommand(command, "MR", String.Empty, ")>", String.Empty, true);
 
-            string[] sourceStr = sourceString.ToArray();
+            string[] sourceStr = responseLines.ToArray();
 
             // Locate CO2 data among the terminal response lines
             string co2 = sourceStr.FirstOrDefault(l => l.Contains("CO2") && l.Contains("TOTAL"));
@@ -1528,10 +1525,10 @@ namespace WelviRio.Services
                 string url = UserProfile.CarrierLogos.TryGetValue(carrierCode, out string logoUrl) ? logoUrl : "";
                 if (url == "") return "";
 
-                System.Tuple<int, int> dimmensions = Common.Helper.GetImgDimmensionFromUrl(url);
+                System.Tuple<int, int> dimensions = Common.Helper.GetImgDimensionFromUrl(url);
 
-                decimal width = dimmensions.Item1;
-                decimal height = dimmensions.Item2;
+                decimal width = dimensions.Item1;
+                decimal height = dimensions.Item2;
 
                 if (width == 1 || height == 1) return "";
 
