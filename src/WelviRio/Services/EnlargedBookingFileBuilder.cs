@@ -214,11 +214,11 @@ namespace WelviRio.Services
             string tktNbr = "";
             
             // Get ticket information from GDS
-            ReadOnlyCollection<string> ros = ExecuteGdsWithRetry(
+            ReadOnlyCollection<string> hteResponse = ExecuteGdsWithRetry(
                 () => Helper.GetDesktopFactory().SendTerminalCommand(terminalEntry, "MR", string.Empty, ")>", string.Empty, true),
                 "GetEnhancedTicketInfo-SendTerminalCommand-HTE");
 
-            string[] responseLines = ros.ToArray();
+            string[] responseLines = hteResponse.ToArray();
 
             // Handle GDS environment errors
             if (responseLines.Any(line => line.Contains("UNABLE TO PROCESS ELECTRONIC TICKET DISPLAY")))
@@ -245,11 +245,11 @@ namespace WelviRio.Services
                 {
                     // The list ends with a line padded with spaces to a fixed width, so it is
                     // matched exactly, spaces included.
-                    if (line.ToString() == "END OF LIST                                                     ")
+                    if (line == "END OF LIST                                                     ")
                     {
                         break;
                     }
-                    else if (line.ToString() == ">")
+                    else if (line == ">")
                     {
                         break;
                     }
@@ -260,10 +260,10 @@ namespace WelviRio.Services
                         tktNbr = line.Substring(27, 13);
                         terminalEntry = "*TE/" + tktNbr;
                         
-                        ReadOnlyCollection<string> roos = ExecuteGdsWithRetry(
+                        ReadOnlyCollection<string> ticketResponse = ExecuteGdsWithRetry(
                             () => Helper.GetDesktopFactory().SendTerminalCommand(terminalEntry, "MR", string.Empty, ")>", string.Empty, true),
                             $"GetEnhancedTicketInfo-SendTerminalCommand-TE-{tktNbr}");
-                        string[] ticketLines = roos.ToArray();
+                        string[] ticketLines = ticketResponse.ToArray();
                         if (ticketLines.Any(ticketLine => ticketLine.Contains("TICKET NUMBER NOT FOUND")))
                         {
                             // A ticket number that is not found is skipped, and the other tickets
@@ -386,7 +386,7 @@ namespace WelviRio.Services
                     {
                         // lastDateOfMovement is carried over to later segments whose next line is
                         // too short to have its own value.
-                        lastDateOfMovement = responseLines[i + 1].ToString().Substring(60, 3) + " " + fullName;
+                        lastDateOfMovement = responseLines[i + 1].Substring(60, 3) + " " + fullName;
                     }
 
                     TktSegment tktSegment = new TktSegment(segCarrier, segFltNbr, segClass, segDate, segOrg, segDes,lastDateOfMovement);
@@ -399,10 +399,10 @@ namespace WelviRio.Services
             
             // Check for active ticket markers
             // Track/ticket could be in LFTD or ARPT mode in the ticket screen
-            string isActiveTicketPattern = @"^\s{3}(OPEN|CKIN|ARPT|LFTD)\s[A-Z0-9]{2}";
+            string activeTicketPattern = @"^\s{3}(OPEN|CKIN|ARPT|LFTD)\s[A-Z0-9]{2}";
             // A ticket is added only when some coupon has a usable status. Otherwise the passenger
             // is returned with no active ticket.
-            bool isActiveTicket = responseLines.Any(r => Regex.IsMatch(r, isActiveTicketPattern));
+            bool isActiveTicket = responseLines.Any(r => Regex.IsMatch(r, activeTicketPattern));
             if (isActiveTicket)
             {
                 // If no "ISSUED: " line was found, issuedDate is empty and ParseExact throws.
@@ -510,23 +510,23 @@ namespace WelviRio.Services
                             // This is DateTime.MinValue. It stays as it is when no filed fare
                             // matches the segment.
                             DateTime tktFiledfareDate = DateTime.Parse("01/01/0001");
-                            foreach (AirFiledFareQuote filedFare in pnr.FiledFares)
+                            foreach (AirFiledFareQuote fareQuote in pnr.FiledFares)
                             {
-                                foreach (AirFiledFare ffQuote in filedFare.Fares)
+                                foreach (AirFiledFare fare in fareQuote.Fares)
                                 {
-                                    string strPaps = string.Join(";", ffQuote.Passengers.Select(p => p.FullName).ToArray());
-                                    foreach (AirFiledFareSegment airFiledFareSegment in ffQuote.SegmentInformation)
+                                    string strPaps = string.Join(";", fare.Passengers.Select(p => p.FullName).ToArray());
+                                    foreach (AirFiledFareSegment airFiledFareSegment in fare.SegmentInformation)
                                     {
                                         // The match is done by containment against the joined
                                         // names, so a name that is part of a longer name also
                                         // matches.
                                         if (airFiledFareSegment.SegmentNumber == airSegment.SegmentNumber && strPaps.Contains(pap.PapName))
                                         {
-                                            string papType = ffQuote.PassengerType.ToString() != "PassengerTypeCode" ? ffQuote.PassengerType.ToString() : GetPapTypeName(ffQuote.SpecificPassengerTypeCode);
+                                            string papType = fare.PassengerType.ToString() != "PassengerTypeCode" ? fare.PassengerType.ToString() : GetPapTypeName(fare.SpecificPassengerTypeCode);
                                             // Here the LMD field holds the baggage allowance
                                             // followed by "LAST/FIRST".
                                             tktFltLMD = airFiledFareSegment.BaggageAllowance + " " + passenger.Passenger.LastName + "/" + passenger.Passenger.FirstName;
-                                            tktFiledfareDate = ffQuote.FilingDate.Date;
+                                            tktFiledfareDate = fare.FilingDate.Date;
                                             // break leaves only the segment loop. Later fares can
                                             // still overwrite the values, so the last match wins.
                                             break;
@@ -621,13 +621,13 @@ namespace WelviRio.Services
             var endpointAddress = new System.ServiceModel.EndpointAddress("https://itinerary-service.example/Service/ItineraryService.svc");
             var channelFactory = new ChannelFactory<ISytavelService>(binding, endpointAddress);
             const string auth = "YOUR_SERVICE_AUTH_KEY";
-            ISytavelService cs = null;
+            ISytavelService service = null;
             string travelClass = "unknown";
             string co2TravelClass = "unknown";
 
             try
             {
-                cs = channelFactory.CreateChannel();
+                service = channelFactory.CreateChannel();
                 SecurityProtocolType sp = ServicePointManager.SecurityProtocol;
                 // The service is called only for segments that start today or later. Past segments
                 // keep "unknown".
@@ -635,8 +635,8 @@ namespace WelviRio.Services
                 {
                     try
                     {
-                        travelClass = cs.GetTravelClass(airSegment.BookingClass, airSegment.Carrier.Code, auth);
-                        co2TravelClass = cs.GetCO2ClassNameFromTravelClass(travelClass, auth);
+                        travelClass = service.GetTravelClass(airSegment.BookingClass, airSegment.Carrier.Code, auth);
+                        co2TravelClass = service.GetCO2ClassNameFromTravelClass(travelClass, auth);
                     }
                     catch
                     {
@@ -675,18 +675,18 @@ namespace WelviRio.Services
             int segmentNumber = airSegment.SegmentNumber;
             string terminalEntry = "*SVC" + segmentNumber;
 
-            var strings = ExecuteGdsWithRetry(
+            var svcResponse = ExecuteGdsWithRetry(
                 () => Helper.GetDesktopFactory().SendTerminalCommand(terminalEntry, "MR", string.Empty, ")>", string.Empty, true),
                 $"GetCO2AndMealInfo-SendTerminalCommand-SVC{segmentNumber}");
 
-            var getLines = strings.ToArray();
+            var svcLines = svcResponse.ToArray();
             // This matches a whole line exactly, leading space included.
-            if (getLines.Contains(" SERVICE DATA NOT AVAILABLE"))
+            if (svcLines.Contains(" SERVICE DATA NOT AVAILABLE"))
             {
                 return keyValuePairs;
             }
 
-            string co2Line = getLines.FirstOrDefault(l => l.Contains("CO2") && l.Contains("TOTAL"));
+            string co2Line = svcLines.FirstOrDefault(l => l.Contains("CO2") && l.Contains("TOTAL"));
             // "unknown" means the class was never looked up, so no CO2 value is taken.
             if (co2Line == null || co2TravelClass == "unknown")
             {
@@ -702,7 +702,7 @@ namespace WelviRio.Services
 
             // When the first line is a segment-number error, there is no meal text. Otherwise the
             // meal is read from columns 27 to 56 of the line padded to that width.
-            string mealLine = getLines[0].Contains("CK SGMT NBR") ? null : getLines[0];
+            string mealLine = svcLines[0].Contains("CK SGMT NBR") ? null : svcLines[0];
             keyValuePairs["meal"] = mealLine != null ? mealLine.PadRight(57).Substring(27, 30).Trim().ToLower() : "";
 
             return keyValuePairs;
