@@ -279,9 +279,9 @@ namespace WelviRio
 
             if (spWindow == null) return;
 
-            var _itinWindow = (ItineraryDisplayView)spWindow.Content;
+            var displayView = (ItineraryDisplayView)spWindow.Content;
 
-            _itinWindow.RefreshItinerary(e.BookingFile);
+            displayView.RefreshItinerary(e.BookingFile);
         }
         public static async Task LoadUserProfile()
         {

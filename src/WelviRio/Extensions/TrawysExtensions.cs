@@ -110,9 +110,9 @@ namespace WelviRio.Extensions
 			AgencyPcc = new AgencyPseudoCity();
 			FlightSegmentAirlines = new PNRAirlinesList();
 		}
-		public void SetPcc(string pCC)
+		public void SetPcc(string pcc)
 		{
-			AgencyPcc.AgyPcc = pCC;
+			AgencyPcc.AgyPcc = pcc;
 		}
 	}
 	[DataContract]
@@ -170,9 +170,9 @@ namespace WelviRio.Extensions
 			ValidatingAirline = "";
 			FlightSegmentAirline = new List<SegmentCarrierList>();
 		}
-		public void SetValidatingAirline(string pCarrier)
+		public void SetValidatingAirline(string validatingAirline)
 		{
-			ValidatingAirline = pCarrier;
+			ValidatingAirline = validatingAirline;
 		}
 		public void AddCarrierList(SegmentCarrierList cList)
 		{
@@ -191,7 +191,7 @@ namespace WelviRio.Extensions
 		{
 			TrawysData trawysData = new TrawysData();
 
-            string pCarrier = "";
+            string platingCarrier = "";
 
 			const string serviceURL = "https://golapi.golibe.com/json.php";
 			HostUserSettings currentUserSettings = UIHelper.Instance.CurrentTEControl.Connection.HostUserSettings;
@@ -202,7 +202,7 @@ namespace WelviRio.Extensions
 
 			if (ticket != null)
 			{
-				pCarrier = ticket.PlatingCarrier;
+				platingCarrier = ticket.PlatingCarrier;
 			}
 
             try
@@ -213,7 +213,7 @@ namespace WelviRio.Extensions
                 // "ZZ" give "ABC1_ZZ".
                 requestDetail.GolApi.SetPassivesessionId(currentUserSettings.CurrentPcc + "_" + currentUserSettings.CurrentSession.ActiveArea.SignOnIdentifier);
 
-                requestDetail.GolApi.RequestDetail.TrawysContentAvailabilityRequest_1.FlightSegmentAirlines.SetValidatingAirline(pCarrier);
+                requestDetail.GolApi.RequestDetail.TrawysContentAvailabilityRequest_1.FlightSegmentAirlines.SetValidatingAirline(platingCarrier);
 
                 // First() throws when no passenger has a non-empty last name, which ends in the
                 // catch.
@@ -225,8 +225,8 @@ namespace WelviRio.Extensions
                 // catch.
                 if (requestDetail.GolApi.RequestDetail.TrawysContentAvailabilityRequest_1.FlightSegmentAirlines.ValidatingAirline == "")
                 {
-                    pCarrier = pnr.FiledFares.FirstOrDefault().PlatingCarrier.Code;
-                    requestDetail.GolApi.RequestDetail.TrawysContentAvailabilityRequest_1.FlightSegmentAirlines.SetValidatingAirline(pCarrier ?? "");
+                    platingCarrier = pnr.FiledFares.FirstOrDefault().PlatingCarrier.Code;
+                    requestDetail.GolApi.RequestDetail.TrawysContentAvailabilityRequest_1.FlightSegmentAirlines.SetValidatingAirline(platingCarrier ?? "");
                 }
 
 
