@@ -19,17 +19,17 @@ namespace WelviRio.Views
             InitializeComponent();
             
             this.window = window;
-            string Version = "";
-            Type SPaypluginType = typeof(Plugin);
+            string version = "";
+            Type pluginType = typeof(Plugin);
             // Reads the version from any named attribute argument called "Version" on Plugin,
             // without reading attribute instances. If several match, the last one wins; if none
             // match, the label shows "Version " with nothing after it.
-            var attributes = SPaypluginType.CustomAttributes.SelectMany(ca => ca.NamedArguments.Where(na => na.MemberName == "Version").Select(na => na));
+            var attributes = pluginType.CustomAttributes.SelectMany(ca => ca.NamedArguments.Where(na => na.MemberName == "Version").Select(na => na));
             foreach (var p in attributes)
             {
-                Version = p.TypedValue.Value.ToString();
+                version = p.TypedValue.Value.ToString();
             }
-            lblVersionInstalled.Content = "Version " + Version;
+            lblVersionInstalled.Content = "Version " + version;
             // The end year comes from the local clock each time the view is built.
             lblCopyright.Content = "2015 - " + DateTime.Now.Year.ToString() + " ©";
         }

@@ -289,8 +289,6 @@ namespace WelviRio.Views
                 string emailBody = "Test message";
                 string[] testAddress = { txtSmtpBCCAddress.Text };
                 string emailSender = txtSmtpSenderAddress.Text;
-                string strSmtpUrl = txtSmtpUrl.Text;
-                string strSmtpPort = txtSmtpPort.Text;
                 bool sslYes = chkBoxSmtpSslYes.IsChecked.GetValueOrDefault();
 
                 // The button stays disabled while sending. Every exit path below re-enables it, so
@@ -547,7 +545,7 @@ namespace WelviRio.Views
             // agent1 becomes "itin/logopaid/agent1_My_Logo.png", so a repeat upload of the same
             // name gets the same key.
             string awsFileName = UserProfile.Instance.UserName + "_" + fileName;
-            string objName = "itin/logopaid/" + (awsFileName as string).Replace(" ", "_");
+            string objName = "itin/logopaid/" + awsFileName.Replace(" ", "_");
 
             // Upload File on S3
 
@@ -626,8 +624,7 @@ namespace WelviRio.Views
 
             // The button is enabled when at least one path points to an existing file. Upload
             // still tries every non-empty path.
-            var res = ((headerBannerPath != "" && File.Exists(headerBannerPath))|| (footerBannerPath != "" && File.Exists(footerBannerPath)));
-            btnUploadBanners.IsEnabled = res;
+            btnUploadBanners.IsEnabled = (headerBannerPath != "" && File.Exists(headerBannerPath))|| (footerBannerPath != "" && File.Exists(footerBannerPath));
         }
 
         private void btnTestServicesAccessibility_Click(object sender, RoutedEventArgs e)

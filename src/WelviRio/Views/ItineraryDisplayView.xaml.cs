@@ -447,13 +447,13 @@ namespace WelviRio.Views
                 string predmetMailuOrbixTkt = null;
                 // The last remark containing ORBIXTICKET# wins; the suffix runs from the first
                 // '#', so "ORBIXTICKET#123" adds " Internal Ticket#123".
-                foreach (BookingFileRemark doci in pnr.BookingFile.InvoiceRemarks)
+                foreach (BookingFileRemark remark in pnr.BookingFile.InvoiceRemarks)
                 {
-                    if (!string.IsNullOrEmpty(doci.Text))
+                    if (!string.IsNullOrEmpty(remark.Text))
                     {
-                        if (doci.Text.Contains("ORBIXTICKET#"))
+                        if (remark.Text.Contains("ORBIXTICKET#"))
                         {
-                            predmetMailuOrbixTkt = " Internal Ticket" + doci.Text.Substring(doci.Text.IndexOf("#"));
+                            predmetMailuOrbixTkt = " Internal Ticket" + remark.Text.Substring(remark.Text.IndexOf("#"));
                         }
                     }
                 }
@@ -529,8 +529,7 @@ namespace WelviRio.Views
                     // error message.
                     phoneNumber = phoneNumber.Substring(0, 2) == "00" ? phoneNumber.Substring(2) : phoneNumber;
                     var escapedMessage = Uri.EscapeDataString(messageText);
-                    var builder = "whatsapp://send?phone=" + phoneNumber + "&text=" + escapedMessage;
-                    string url = builder;
+                    string url = "whatsapp://send?phone=" + phoneNumber + "&text=" + escapedMessage;
                     // On .NET Framework this overload uses the shell, so the whatsapp: URI goes to
                     // whatever handler is registered for it.
                     Process.Start(url);
@@ -585,12 +584,12 @@ namespace WelviRio.Views
                     // The pseudo-entries use LastName "All " with a trailing space; SendItinerary
                     // and ComboBoxPassenger_Changed compare against that exact text, so keep the
                     // space.
-                    Person person = new Person { LastName = "All ", FirstName = " Passengers" };
+                    Person allPassengers = new Person { LastName = "All ", FirstName = " Passengers" };
                     // ComboBoxPassenger_Changed picks the one-by-one mapping by finding "one by
                     // one" in this FirstName.
-                    Person person2 = new Person { LastName = "All ", FirstName = " Passengers (one by one)" };
-                    passengers.Add(person);
-                    passengers.Add(person2);
+                    Person allPassengersOneByOne = new Person { LastName = "All ", FirstName = " Passengers (one by one)" };
+                    passengers.Add(allPassengers);
+                    passengers.Add(allPassengersOneByOne);
                     itinModel = new ItinModel();
                     if (pnr != null)
                     {
