@@ -35,8 +35,7 @@ namespace WelviRio
         {
             // Get the plugin folder
             var pluginFolder = PluginFolderHelper.GetPluginFolder();
-            var filePath = Path.Combine(pluginFolder, fileName);
-            return filePath;
+            return Path.Combine(pluginFolder, fileName);
         }
     }    
 }

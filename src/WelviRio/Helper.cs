@@ -24,8 +24,7 @@ namespace WelviRio.Common
         public static string DirectSendEmailsAddresses { get; set; }
         public static GalileoDesktopFactory GetDesktopFactory()
         {
-            var desktopFactory = UIHelper.Instance.CurrentTEControl.Connection.CommunicationFactory as GalileoDesktopFactory;
-            return desktopFactory;
+            return UIHelper.Instance.CurrentTEControl.Connection.CommunicationFactory as GalileoDesktopFactory;
         }
         public static void SendTerminalOutput(string msg, bool addSOM = true)
         {
@@ -44,8 +43,7 @@ namespace WelviRio.Common
             // Reads all screens of the agency file so the token line is found even when it is not
             // on the first page.
             ReadOnlyCollection<string> agencyFile = GetDesktopFactory().SendTerminalCommand("C*", "MR", returnAllScreens: true);
-            string token = ParseAgencyFile(agencyFile);
-            return token;
+            return ParseAgencyFile(agencyFile);
         }
         public static string ParseAgencyFile(ReadOnlyCollection<string> agencyFile)
         {
@@ -155,8 +153,7 @@ namespace WelviRio.Common
             // fails and the date is returned unchanged.
             if (DateTime.TryParseExact(timeStr, "htt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime time))
             {
-                DateTime combo = new DateTime(date.Year, date.Month, date.Day, time.Hour, time.Minute, time.Second);
-                return combo;
+                return new DateTime(date.Year, date.Month, date.Day, time.Hour, time.Minute, time.Second);
             }
             else
             {
@@ -169,8 +166,7 @@ namespace WelviRio.Common
             try
             {
                 byte[] imgBytes = File.ReadAllBytes(imagePath);
-                string base64String = Convert.ToBase64String(imgBytes);
-                return base64String;
+                return Convert.ToBase64String(imgBytes);
             }
             catch (Exception ex)
             {

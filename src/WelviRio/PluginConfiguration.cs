@@ -224,8 +224,7 @@ namespace WelviRio
         {
             // Get the AppData folder used for writes
             var appDataFolder = PluginFolderHelper.GetAppDataFolder();
-            var filePath = Path.Combine(appDataFolder, fileName);
-            return filePath;
+            return Path.Combine(appDataFolder, fileName);
         }
         /// <summary>
         /// Rewrites the whole file from the properties, so element names here must stay identical

@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace XMLHandler
 {
-    // new class to keep the notes from the ContentPlusDataSource.xml file
+    // keeps the notes from the ContentPlusDataSource.xml file
     public class ContentPlusNote
     {
         public int NoteID { get; set; }

@@ -51,16 +51,14 @@ namespace WelviRio.Model
             var ic = System.Globalization.CultureInfo.InvariantCulture;
             var checkInText = CheckInDate.ToString(BookingFileMapper.dateFormat, ic);
             var checkOutText = CheckOutDate.ToString(BookingFileMapper.dateFormat, ic);
-            var result = "<a href='" + GetSearchUrl() + "'><img src='https://src.tripdocs.example/itin/hotel_search_button.png' style='vertical-align:middle; padding:5px;'/>" + Properties.Resources.BOOKING_COM_LINK_TEXT + DestinationNameDes + " " + checkInText + " - " + checkOutText + " *</a>";
-            return result;
+            return "<a href='" + GetSearchUrl() + "'><img src='https://src.tripdocs.example/itin/hotel_search_button.png' style='vertical-align:middle; padding:5px;'/>" + Properties.Resources.BOOKING_COM_LINK_TEXT + DestinationNameDes + " " + checkInText + " - " + checkOutText + " *</a>";
         }
         public string GetLinkBeforeDeparture()
         {
             var ic = System.Globalization.CultureInfo.InvariantCulture;
             var checkInText = CheckInDate.ToString(BookingFileMapper.dateFormat, ic);
             var checkOutText = CheckOutDate.ToString(BookingFileMapper.dateFormat, ic);
-            var result = "<a href='" + GetSearchUrl() + "'><img src='https://src.tripdocs.example/itin/hotel_search_button.png' style='vertical-align:middle; padding:5px;'/>" + Properties.Resources.BOOKING_COM_LINK_TEXT + DestinationNameOrg + " " + checkInText + " - " + checkOutText + " *</a>";
-            return result;
+            return "<a href='" + GetSearchUrl() + "'><img src='https://src.tripdocs.example/itin/hotel_search_button.png' style='vertical-align:middle; padding:5px;'/>" + Properties.Resources.BOOKING_COM_LINK_TEXT + DestinationNameOrg + " " + checkInText + " - " + checkOutText + " *</a>";
         }
 
     }

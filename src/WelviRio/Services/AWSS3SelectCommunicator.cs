@@ -13,11 +13,11 @@ namespace WelviRio.Services
 {
     class AWSS3SelectCommunicator
     {
-        private AWSS3SelectCommunicator awss3SelectComminicator;
+        private AWSS3SelectCommunicator awss3SelectCommunicator;
         public AWSS3SelectCommunicator AWSS3SelectComminicator
         {
-            get { return awss3SelectComminicator; }
-            set { awss3SelectComminicator = value; }
+            get { return awss3SelectCommunicator; }
+            set { awss3SelectCommunicator = value; }
         }
         /// <summary>
         /// Expects the bucket, the object key and the SQL expression, in that order. Record
@@ -35,8 +35,7 @@ namespace WelviRio.Services
                                     select ReadPayload(records);
                 // ToArray runs the query while the using block keeps the stream open. Enumerating
                 // it after return would read a disposed stream.
-                string results = string.Concat(recordResults.ToArray());
-                return results;
+                return string.Concat(recordResults.ToArray());
             }
         }
         private static string ReadPayload(RecordsEvent records)
@@ -58,7 +57,7 @@ namespace WelviRio.Services
             var accessKey = "YOUR_AWS_ACCESS_KEY_ID";
             var secretKey = "YOUR_AWS_SECRET_ACCESS_KEY";
             var credentials = new BasicAWSCredentials(accessKey, secretKey);
-            using AmazonS3Client Client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
+            using AmazonS3Client client = new AmazonS3Client(credentials, RegionEndpoint.EUWest1);
             // The object must hold one JSON document per line, and matches come back as JSON.
             SelectObjectContentRequest request = new SelectObjectContentRequest()
             {
@@ -80,7 +79,7 @@ namespace WelviRio.Services
                 }
             };
 
-            var response = await Client.SelectObjectContentAsync(request);
+            var response = await client.SelectObjectContentAsync(request);
             return response.Payload;
         }
     }

@@ -30,8 +30,7 @@ namespace WelviRio.Services {
                     return null;
                 }
 
-                var imagePath = SaveBitmap(_barcodeBitmap);
-                return imagePath;
+                return SaveBitmap(_barcodeBitmap);
             }
             catch (Exception ex)
             {

@@ -61,8 +61,8 @@ namespace WelviRio.Services
 
                     // ToString() uses the current culture, so the date text follows the machine's
                     // regional settings.
-                    string calSummary = "Your flight from " + depAirport + " to " + destAirport + " scheduled at " + start.ToString() ;
-                    string calNotes = "Your flight from " + depAirport + " to " + destAirport + " scheduled " + start.ToString();
+                    string calDescription = "Your flight from " + depAirport + " to " + destAirport + " scheduled at " + start.ToString() ;
+                    string calSummary = "Your flight from " + depAirport + " to " + destAirport + " scheduled " + start.ToString();
                     string calAlert = "Online check-in to your flight from " + depAirport + " should be open.";
 
                     var evt = new StringBuilder();
@@ -72,12 +72,12 @@ namespace WelviRio.Services
                     evt.AppendLine("DTSTAMP:" + dtstamp);
                     evt.AppendLine("UID:" + Guid.NewGuid().ToString());
                     evt.AppendLine("CREATED:" + dtstamp);
-                    evt.AppendLine("DESCRIPTION:" + calSummary);
+                    evt.AppendLine("DESCRIPTION:" + calDescription);
                     evt.AppendLine("LAST-MODIFIED:" + dtstamp);
                     evt.AppendLine("LOCATION:" + depAirport);
                     evt.AppendLine("SEQUENCE:0");
                     evt.AppendLine("STATUS:CONFIRMED");
-                    evt.AppendLine("SUMMARY:" + calNotes);
+                    evt.AppendLine("SUMMARY:" + calSummary);
                     evt.AppendLine("TRANSP:OPAQUE");
                     evt.AppendLine("BEGIN:VALARM");
                     evt.AppendLine("ACTION:DISPLAY");
@@ -107,8 +107,8 @@ namespace WelviRio.Services
                     // location stays on one line.
                     string propertyAddress = hotel.PropertyName + " " + Regex.Replace(locationData.Replace("<br />", ""), @"\s+", " ");
 
-                    string calSummary = "Hotel in " + location + " " + checkInTime.ToString() + ". Check-in and check-out times are approximate. Please verify with your hotel.";
-                    string calNotes = "Hotel in " + location + " " + checkInTime.ToString();
+                    string calDescription = "Hotel in " + location + " " + checkInTime.ToString() + ". Check-in and check-out times are approximate. Please verify with your hotel.";
+                    string calSummary = "Hotel in " + location + " " + checkInTime.ToString();
                     // An empty alert text still produces a VALARM whose DESCRIPTION is empty.
                     string calAlert = "";
 
@@ -119,12 +119,12 @@ namespace WelviRio.Services
                     evt.AppendLine("DTSTAMP:" + dtstamp);
                     evt.AppendLine("UID:" + Guid.NewGuid().ToString());
                     evt.AppendLine("CREATED:" + dtstamp);
-                    evt.AppendLine("DESCRIPTION:" + calSummary);
+                    evt.AppendLine("DESCRIPTION:" + calDescription);
                     evt.AppendLine("LAST-MODIFIED:" + dtstamp);
                     evt.AppendLine("LOCATION:" + propertyAddress);
                     evt.AppendLine("SEQUENCE:0");
                     evt.AppendLine("STATUS:CONFIRMED");
-                    evt.AppendLine("SUMMARY:" + calNotes);
+                    evt.AppendLine("SUMMARY:" + calSummary);
                     evt.AppendLine("TRANSP:OPAQUE");
                     evt.AppendLine("BEGIN:VALARM");
                     evt.AppendLine("ACTION:DISPLAY");

@@ -70,8 +70,7 @@ namespace WelviRio.Services
             }
             if (config.SmtpBCCAddress != "")
             {
-                string bCCaddress = config.SmtpBCCAddress;
-                message.Bcc.Add(new MailAddress(bCCaddress));
+                message.Bcc.Add(new MailAddress(config.SmtpBCCAddress));
                 // MailAddress compares by address, so this catches the configured blind copy also
                 // being typed as a recipient; the mail is then not sent and no SMTP client is
                 // created.

@@ -178,7 +178,7 @@ namespace WelviRio.Services
                 path = Path.Combine(pluginFolder, templateName);
 
             if (!File.Exists(path))
-                return null; // <<< no exception
+                return null; // no exception
 
             return File.ReadAllText(path);
         }
